@@ -14,7 +14,16 @@ using UC.Common.Extensions;
 
 var credentials = new LoginCredentials { Server = args[0], Username = args[1], Password = args[2] };
 var provider = new UcServerProvider();
-var licences = await provider.GetLicences(credentials, UcServerProvider.ProviderId);
+License[] licences;
+try
+{
+	licences = await provider.GetLicences(credentials, UcServerProvider.ProviderId);
+}
+catch (Exception ex)
+{
+	Console.WriteLine($"Sign-in failed: {ex.GetType().Name}: {ex.Message}");
+	return 1;
+}
 Console.WriteLine($"Licences: {licences.Length} [{string.Join(", ", licences.Select(l => l.Name))}]");
 var user = await provider.GetUserProfile(credentials);
 Console.WriteLine($"User: {user.UserId} {user.Name}, {user.Department}, {user.Email}, internal {user.InternalTel}, external {user.ExternalTel}");
@@ -51,7 +60,7 @@ await readyState.Task;
 
 if (device.IsReady)
 {
-	Console.WriteLine($"Owner: {device.OwnerContactInt}, external {device.OwnerContactExt}");
+	Console.WriteLine($"Owner: {device.OwnerContactInt.Name} {device.OwnerContactInt.Number}, external {device.OwnerContactExt.Name}");
 	if (args.Length > 3)
 	{
 		var telephony = (TelephonyFeature<UcServerDevice>)device.GetFeature(FeatureType.None);
@@ -74,3 +83,4 @@ if (device.IsReady)
 }
 await device.Unload(false);
 Console.WriteLine($"Unloaded: ready {device.IsReady}, hook state {device.HookState}");
+return 0;

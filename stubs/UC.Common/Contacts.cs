@@ -45,8 +45,6 @@ namespace UC.Common.Contacts
 		public string Number => Info.Number;
 
 		public static Contact Create(ContactInfo info) => info.InternalInfo == null ? new Contact(info) : new InternalContact(info);
-
-		public override string ToString() => Name;
 	}
 
 	public class InternalContact : Contact

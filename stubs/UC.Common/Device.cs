@@ -212,8 +212,6 @@ namespace UC.Common.Device
 		}
 
 		public string DialString { get; }
-
-		public override string ToString() => DialString;
 	}
 
 	public enum DialingEndpoint
@@ -267,8 +265,6 @@ namespace UC.Common.Device
 			Caller = info.Caller ?? Caller;
 			Called = info.Called ?? Called;
 		}
-
-		public override string ToString() => HostId;
 	}
 
 	/// <summary>

@@ -99,8 +99,6 @@ namespace UC.Common.Device.Features
 		public string Id { get; }
 		public Contact Contact { get; }
 		public string Status { get; }
-
-		public override string ToString() => Id;
 	}
 
 	public class PeerProfile

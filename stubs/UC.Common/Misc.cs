@@ -98,8 +98,6 @@ namespace UC.Common.Misc
 		public IEnumerator<DbPacket> GetEnumerator() => _element.Elements().Select(e => new DbPacket(e)).GetEnumerator();
 
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-		public override string ToString() => OuterXml;
 	}
 
 	/// <summary>

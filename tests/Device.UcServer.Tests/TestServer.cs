@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Device.UcServer.Client;
+using UC.Common.Device.Json;
 using UcServer;
 using Xunit;
 
@@ -25,6 +27,17 @@ namespace Device.UcServer.Tests
 			await client.Connect();
 			await client.Login("YOUR_APP_KEY", username, password);
 			return client;
+		}
+
+		/// <summary>
+		/// Loads a device as the host does, and waits until it is ready.
+		/// </summary>
+		public static async Task<UcServerDevice> Device(Server server, string username, string password, string extension, Dictionary<string, string> customData = null)
+		{
+			var device = new UcServerDevice();
+			await device.Load(new DeviceLoadInfo { Id = "YOUR_DEVICE_ID", Host = "127.0.0.1", Port = server.Port, Username = username, Password = password, Extension = extension, CustomData = customData ?? new() });
+			await Until(() => device.IsReady);
+			return device;
 		}
 
 		public static async Task Until(Func<bool> condition)
