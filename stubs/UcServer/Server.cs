@@ -375,7 +375,7 @@ namespace UcServer
 
 		private void Connect(CallRecord call)
 		{
-			foreach (var side in call.States.Keys.Append(call.Caller).Append(call.Called).Where(s => FindDevice(s) != null).ToList())
+			foreach (var side in new[] { call.Caller, call.Called }.Where(s => FindDevice(s) != null))
 			{
 				call.States[side] = "CALL_CONNECTED";
 			}
