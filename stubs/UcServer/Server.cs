@@ -74,6 +74,7 @@ namespace UcServer
 		{
 			var session = new Session(client.GetStream());
 			var reader = new ContinuousXmlReader2();
+			var decoder = Encoding.UTF8.GetDecoder();
 			lock (_gate)
 			{
 				_sessions.Add(session);
@@ -82,7 +83,9 @@ namespace UcServer
 			{
 				await session.Stream.ReadForeverAsync(CancellationToken.None, (data, count) =>
 				{
-					foreach (var document in reader.Append(Encoding.UTF8.GetString(data, 0, count)))
+					var chars = new char[decoder.GetCharCount(data, 0, count)];
+					decoder.GetChars(data, 0, count, chars, 0);
+					foreach (var document in reader.Append(new string(chars)))
 					{
 						lock (_gate)
 						{

@@ -23,6 +23,10 @@ namespace Device.UcServer.Tests
 			Assert.Equal("+442079460400", (await client.GetContact(id))[GetString125()]);
 			await client.CreateOrUpdateContact(id, contactName: "Frank Black", companyName: "Initech");
 			Assert.Equal("Initech", (await client.GetContact(id))[GetString123()]);
+			// Three-byte characters over many reads: some are cut between two of them.
+			string name = new string('€', 20000);
+			await client.CreateOrUpdateContact(id, contactName: name);
+			Assert.Equal(name, (await client.GetContact(id))[GetString122()]);
 			await client.DeleteContact(id);
 			await Assert.ThrowsAsync<UcException>(() => client.GetContact(id));
 		}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Device.UcServer;
+using Device.UcServer.Client.Exception;
 using UC.Common;
 using UC.Common.Contacts;
 using UC.Common.Device;
@@ -79,9 +80,15 @@ namespace Device.UcServer.Tests
 			var alice = await Alice();
 			var call = await Dial(alice, "+442079460999");
 			Assert.Same(call, OnlyCall(alice));
-			await TestServer.Until(() => call.CallState == CallState.Dialing);
-			Assert.Equal(CallDirection.Outgoing, call.Direction);
+			await TestServer.Until(() => call.CallState == CallState.Dialing && call.Direction == CallDirection.Outgoing);
 			Assert.Equal("+442079460999", call.Called.Number);
+
+			// A call that the server refuses is not registered.
+			var devices = server.Records[GetString168()];
+			server.Records.Remove(GetString168());
+			await Assert.ThrowsAsync<UcException>(() => Dial(alice, "1002"));
+			server.Records[GetString168()] = devices;
+			Assert.Same(call, OnlyCall(alice));
 		}
 
 		[Fact]
@@ -112,6 +119,8 @@ namespace Device.UcServer.Tests
 
 			Assert.Null(await Tele(bob).PickupCall(new PreparedNumber("2000"), DialingEndpoint.Default));
 			await TestServer.Until(() => OnlyCall(lobby) == null && OnlyCall(bob)?.CallState == CallState.Connected2 && call.CallState == CallState.Connected2);
+			// Nothing rings at 1001: the server's refusal reaches the caller.
+			await Assert.ThrowsAsync<UcException>(() => Tele(lobby).PickupCall(new PreparedNumber("1001"), DialingEndpoint.Default));
 		}
 
 		[Fact]

@@ -55,7 +55,13 @@ namespace Device.UcServer.Tests
 		[Fact]
 		public async Task PoliciesFollowTheirPolicyValues()
 		{
-			var policies = await new UcServerProvider().GetPolicies(Credentials("alice", "alice-pw"), null);
+			// A first load that fails at the policy request is made again by the next call.
+			var provider = new UcServerProvider();
+			var records = server.Records[GetString193()];
+			server.Records[GetString193()] = new();
+			await Assert.ThrowsAsync<UcException>(() => provider.GetPolicies(Credentials("alice", "alice-pw"), null));
+			server.Records[GetString193()] = records;
+			var policies = await provider.GetPolicies(Credentials("alice", "alice-pw"), null);
 			Assert.Equal(
 				new[] { true, false, true, true, true, true, false, true, false, false, true, false },
 				policies.Select(p => p.IsActive));

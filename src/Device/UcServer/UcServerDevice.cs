@@ -440,13 +440,25 @@ namespace Device.UcServer
 					{
 						throw new InvalidOperationException("DialString must not be empty");
 					}
-					this.Device.ucClient.SendCommand(this.Device.dev.Id, ".MAKECALL", "", StringTable.GetString269(), value, "NEW", text, "", null, "", null);
-					return this.CallHub.UpdateCall(new CallUpdateInfo(text, CallState.St7)
+					// The call is registered before the command goes out, so that no server update
+					// comes before it.
+					Call call = this.CallHub.UpdateCall(new CallUpdateInfo(text, CallState.Dialing)
 					{
 						Direction = CallDirection.Internal,
 						IsCallerOwner = true,
 						Called = this.Device.CreateContact(new ContactInfo(value, null, null))
 					}, UpdateCallAction.None);
+					try
+					{
+						await this.Device.ucClient.SendCommand(this.Device.dev.Id, ".MAKECALL", "", StringTable.GetString269(), value, "NEW", text, "", null, "", null);
+					}
+					catch
+					{
+						// A refused or failed command leaves no call behind.
+						this.CallHub.RemoveCallByHostId(text, true);
+						throw;
+					}
+					return call;
 				}
 			}
 
@@ -461,7 +473,7 @@ namespace Device.UcServer
 					{
 						throw new InvalidOperationException("DialString must not be empty");
 					}
-                    this.Device.ucClient.SendCommand(this.Device.dev.Id, "CPICKUP", "", StringTable.GetString269(), value, "", null, "", null, "", null);
+                    await this.Device.ucClient.SendCommand(this.Device.dev.Id, "CPICKUP", "", StringTable.GetString269(), value, "", null, "", null, "", null);
 					return null;
 				}
 			}

@@ -115,8 +115,9 @@ namespace Device.UcServer
 					}
 					catch (Exception ex1)
 					{
-						// The first exception on any step lands here; _myinfo may already be set,
-						// so a partial load is not retried on the next call.
+						// The first exception on any step lands here; _myinfo is cleared, so a
+						// partial load is made again on the next call.
+						_myinfo = null;
 						Logger.Exception(ex1, Localization.StringTable.GetString95(), Localization.StringTable.GetString96(), 100);
 
 						// A matching inner message anywhere in the chain is reported as an

@@ -36,6 +36,8 @@ namespace Device.UcServer.Client
         public event EventHandler<UcPacketEventArgs> Packet;
 
         private readonly ContinuousXmlReader2 _xmlReader = new();
+        private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
+        private readonly SemaphoreSlim _sendLock = new(1, 1);
         private readonly ConcurrentDictionary<string, TaskCompletionSource<DbPacket>> _transaction = new();
 
         private RunningTask _packetListener;
@@ -47,6 +49,7 @@ namespace Device.UcServer.Client
         public async Task Connect()
         {
             _xmlReader.Reset();
+            _decoder.Reset();
             (TcpClient, Stream) = await TcpClientFactory.Default.Connect(Host,Port,TimeSpan.FromSeconds(10));
             _packetListener = RunningTask.Start(PacketListener);
         }
@@ -574,7 +577,14 @@ namespace Device.UcServer.Client
         public async Task<DbPacket> ExecuteRequest(DbPacket request, CancellationToken ct)
         {
             var tcs = await SendRequest(request);
-            return await tcs.Task.GetResultWithin(WaitTimeout,ct);
+            try
+            {
+                return await tcs.Task.GetResultWithin(WaitTimeout,ct);
+            }
+            finally
+            {
+                _transaction.TryRemove(request.get_Value(StringTable.GetString42()), out _);
+            }
         }
 
         /// <summary>
@@ -622,8 +632,16 @@ namespace Device.UcServer.Client
         private async Task SendBytes(byte[] bytes)
         {
             EnsureNotDisposed();
-            await Stream.WriteAsync(bytes, 0, bytes.Length);
-            await Stream.FlushAsync();
+            await _sendLock.WaitAsync();
+            try
+            {
+                await Stream.WriteAsync(bytes, 0, bytes.Length);
+                await Stream.FlushAsync();
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
             Sent?.Invoke(this, new UcDataEventArgs(bytes));
         }
 
@@ -698,7 +716,10 @@ namespace Device.UcServer.Client
             var response = new byte[count];
             Array.Copy(data, response, count);
             Received?.Invoke(this, new UcDataEventArgs(response));
-            var xml = Encoding.UTF8.GetString(response);
+            // The decoder keeps a character that is cut between two reads until its last bytes come.
+            var chars = new char[_decoder.GetCharCount(response, 0, count)];
+            _decoder.GetChars(response, 0, count, chars, 0);
+            var xml = new string(chars);
 
             foreach (var doc in _xmlReader.Append(xml))
             {
