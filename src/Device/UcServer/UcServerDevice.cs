@@ -79,13 +79,12 @@ namespace Device.UcServer
 		/// </summary>
 		protected override async Task KeepAliveProc(KeepAliveState arg)
 		{
-			object initial = arg.InitialState;
 			arg.NextIterationDelay = 15000;
 			arg.NextIterationDelayOnException = 15000;
 			
 			try
 			{
-				bool reset = await TryConnect(initial, arg.CancellationToken);
+				bool reset = await TryConnect(arg.InitialState, arg.CancellationToken);
 				// The ready state is raised only after a fresh connection. The hook state comes
 				// from the monitored device packet, and a state missing from hookStates falls back
 				// to default(HookState).
@@ -184,10 +183,10 @@ namespace Device.UcServer
 					await client.Login("YOUR_APP_KEY", Config.Username, Config.Password);
 
 					// The resource request is sent only when that custom setting exists.
-					string cloc = Config.CustomData.GetValueOrDefault("Configurator.LastLocation", null);
-					if (cloc != null)
+					string location = Config.CustomData.GetValueOrDefault("Configurator.LastLocation", null);
+					if (location != null)
 					{
-						await client.RequestResource(cloc);
+						await client.RequestResource(location);
 					}
 
 					my = await client.GetMyUser();
@@ -197,7 +196,7 @@ namespace Device.UcServer
 					dev = await client.MonitorDevice(Config.Extension, StringTable.GetString8());
 					equipment = await client.GetEquipment(dev.get_Value("equipmentid"));
 
-					this.CapQueryUser(my, dev, equipment.get_Value("name"));
+					this.SetOwnerContacts(my, dev, equipment.get_Value("name"));
 
 					// Calls are monitored last. Call updates then arrive only after dev and the
 					// owner contacts are set.
@@ -212,11 +211,8 @@ namespace Device.UcServer
 					throw;
 				}
 
-				// The field is set only after every login and monitor step has succeeded. Clearing
-				// the local afterwards stops the catch block above from disconnecting a client
-				// that is now in use.
+				// The field is set only after every login and monitor step has succeeded.
 				this.ucClient = client;
-				client = null;
 			}
 			return true;
 		}
@@ -226,63 +222,63 @@ namespace Device.UcServer
 		/// to the device's department. An empty ddi falls back to the equipment name, which becomes
 		/// the external contact's name.
 		/// </summary>
-		private void CapQueryUser(DbPacket d, DbPacket e, string f)
+		private void SetOwnerContacts(DbPacket user, DbPacket device, string equipmentName)
 		{
-			string value = e.get_Value(StringTable.GetString2());
-			string value2 = d.get_Value("ownernumber");
-			string value3 = d.get_Value("email");
-			string value4 = d.get_Value("department");
-			string value5 = d.get_Value("ddi");
-			if (value4.IsNullOrEmpty())
+			string name = device.get_Value(StringTable.GetString2());
+			string number = user.get_Value("ownernumber");
+			string email = user.get_Value("email");
+			string department = user.get_Value("department");
+			string ddi = user.get_Value("ddi");
+			if (department.IsNullOrEmpty())
 			{
-				value4 = e.get_Value("department");
+				department = device.get_Value("department");
 			}
-			if (value5.IsNullOrEmpty())
+			if (ddi.IsNullOrEmpty())
 			{
-				value5 = f;
+				ddi = equipmentName;
 			}
-			this.OwnerContactInt = this.CreateContact(new ContactInfo(value, value2, null)
+			this.OwnerContactInt = this.CreateContact(new ContactInfo(name, number, null)
 			{
 				InternalInfo = new ContactInfo.InternalContactInfo
 				{
-					Email = value3,
-					Department = value4
+					Email = email,
+					Department = department
 				}
 			});
-			this.OwnerContactExt = this.CreateContact(new ContactInfo(value5, value2, null));
+			this.OwnerContactExt = this.CreateContact(new ContactInfo(ddi, number, null));
 		}
 
 		private void client_Packet(object sender, UcPacketEventArgs e)
 		{
-			string str = e.Packet.get_Value(StringTable.GetString7());
+			string monitorRef = e.Packet.get_Value(StringTable.GetString7());
 			// Packets without this value are not dispatched.
-			if (str.Length > 0)
+			if (monitorRef.Length > 0)
 			{
-				this.CapCommandUpdate(str, e.Packet);
+				this.ApplyUpdate(monitorRef, e.Packet);
 			}
 		}
 
-		private void CapCommandUpdate(string d, DbPacket e)
+		private void ApplyUpdate(string monitorRef, DbPacket packet)
 		{
 			// Only the part before the first ':' selects the handler; "X:1" goes to the same
 			// handler as "X". A string with no ':' is used whole.
-			string text = d.Split(new char[]
+			string topic = monitorRef.Split(new char[]
 			{
 				':'
 			})[0];
-			if (text == StringTable.GetString8())
+			if (topic == StringTable.GetString8())
 			{
 				// Device updates replace dev. The next keep-alive round reads its hook state from
 				// this packet.
-				this.dev = e.SubPacket(StringTable.GetString11());
+				this.dev = packet.SubPacket(StringTable.GetString11());
 			}
-			else if (text == StringTable.GetString9())
+			else if (topic == StringTable.GetString9())
 			{
-				this.tele.ApplyCallUpdate(e);
+				this.tele.ApplyCallUpdate(packet);
 			}
-			else if (text == StringTable.GetString10())
+			else if (topic == StringTable.GetString10())
 			{
-				this.peer.ApplyPeerUpdate(e);
+				this.peer.ApplyPeerUpdate(packet);
 			}
 		}
 
@@ -362,7 +358,7 @@ namespace Device.UcServer
 
 		private class UcTelephonyFeature : TelephonyFeature<UcServerDevice>
 		{
-			public UcTelephonyFeature(UcServerDevice f) : base(f) { }
+			public UcTelephonyFeature(UcServerDevice device) : base(device) { }
 
 			public override Call CreateCall(CallUpdateInfo info) => new TelephonyCall(this, info);
 
@@ -379,28 +375,26 @@ namespace Device.UcServer
 			public override async Task Deflect(Call call, PreparedNumber destination)
 			{
 				Logger.Trace(string.Format(StringTable.GetString259(), StringTable.GetString265(), call, StringTable.GetString266(), destination));
-				string value = destination.DialString;
+				string dialString = destination.DialString;
 				// An empty destination is rejected before any lock is taken or anything is sent.
-				if (value.Length == 0)
+				if (dialString.Length == 0)
 				{
 					throw new InvalidOperationException("DialString must not be empty");
 				}
 				using (await this.Device.deviceLock.ReaderLockAsync())
 				{
 					this.Device.ucClient.ThrowIfNull(StringTable.GetString234());
-                    await this.Device.ucClient.SendCommand(this.Device.dev.Id, StringTable.GetString267(), call.HostId, StringTable.GetString269(), value, "", null, "", null, "", null);
+                    await this.Device.ucClient.SendCommand(this.Device.dev.Id, StringTable.GetString267(), call.HostId, StringTable.GetString269(), dialString, "", null, "", null, "", null);
 				}
 			}
 
 			public override async Task<Call> FeatureCall(PreparedNumber destination, DialingEndpoint dialingEndpoint)
 			{
 				Logger.Trace(string.Format(StringTable.GetString67(), StringTable.GetString266(), destination));
-				string text = "";
-				string hostId = "";
 				using (await this.Device.deviceLock.ReaderLockAsync())
 				{
 					this.Device.ucClient.ThrowIfNull(StringTable.GetString234());
-                    await this.Device.ucClient.SendCommand(this.Device.dev.Id, "SETHOOKSTATE", "", "SETHOOKSTATE", text, StringTable.GetString58(), hostId, "", null, "", null);
+                    await this.Device.ucClient.SendCommand(this.Device.dev.Id, "SETHOOKSTATE", "", "SETHOOKSTATE", "", StringTable.GetString58(), "", "", null, "", null);
 				}
 				return null;
 			}
@@ -434,28 +428,28 @@ namespace Device.UcServer
 					// A lowercase GUID is sent as the new call's id and also used as the host id
 					// of the call registered locally. Later server updates can then match this
 					// call.
-					string text = Guid.NewGuid().ToString().ToLower();
-					string value = destination.DialString;
-					if (value.Length == 0)
+					string hostId = Guid.NewGuid().ToString().ToLower();
+					string dialString = destination.DialString;
+					if (dialString.Length == 0)
 					{
 						throw new InvalidOperationException("DialString must not be empty");
 					}
 					// The call is registered before the command goes out, so that no server update
 					// comes before it.
-					Call call = this.CallHub.UpdateCall(new CallUpdateInfo(text, CallState.Dialing)
+					Call call = this.CallHub.UpdateCall(new CallUpdateInfo(hostId, CallState.Dialing)
 					{
 						Direction = CallDirection.Internal,
 						IsCallerOwner = true,
-						Called = this.Device.CreateContact(new ContactInfo(value, null, null))
+						Called = this.Device.CreateContact(new ContactInfo(dialString, null, null))
 					}, UpdateCallAction.None);
 					try
 					{
-						await this.Device.ucClient.SendCommand(this.Device.dev.Id, ".MAKECALL", "", StringTable.GetString269(), value, "NEW", text, "", null, "", null);
+						await this.Device.ucClient.SendCommand(this.Device.dev.Id, ".MAKECALL", "", StringTable.GetString269(), dialString, "NEW", hostId, "", null, "", null);
 					}
 					catch
 					{
 						// A refused or failed command leaves no call behind.
-						this.CallHub.RemoveCallByHostId(text, true);
+						this.CallHub.RemoveCallByHostId(hostId, true);
 						throw;
 					}
 					return call;
@@ -468,12 +462,12 @@ namespace Device.UcServer
 				using (await this.Device.deviceLock.ReaderLockAsync())
 				{
 					this.Device.ucClient.ThrowIfNull(StringTable.GetString234());
-					string value = destination.DialString;
-					if (value.Length == 0)
+					string dialString = destination.DialString;
+					if (dialString.Length == 0)
 					{
 						throw new InvalidOperationException("DialString must not be empty");
 					}
-                    await this.Device.ucClient.SendCommand(this.Device.dev.Id, "CPICKUP", "", StringTable.GetString269(), value, "", null, "", null, "", null);
+                    await this.Device.ucClient.SendCommand(this.Device.dev.Id, "CPICKUP", "", StringTable.GetString269(), dialString, "", null, "", null, "", null);
 					return null;
 				}
 			}
@@ -523,32 +517,32 @@ namespace Device.UcServer
 			/// kind update the call. QUERYCALLS removes the call by host id, and every other kind
 			/// is ignored.
 			/// </summary>
-			internal void ApplyCallUpdate(DbPacket d)
+			internal void ApplyCallUpdate(DbPacket packet)
 			{
-				Logger.Trace(string.Format(StringTable.GetString67(), StringTable.GetString68(), d));
-				string value = d.get_Value(StringTable.GetString53());
+				Logger.Trace(string.Format(StringTable.GetString67(), StringTable.GetString68(), packet));
+				string hostId = packet.get_Value(StringTable.GetString53());
 				// Upper-casing makes the kind checks below ignore case.
-				string value2 = d.get_Value(StringTable.GetString54()).ToUpper();
-				if (value2 != "CURRENTSTATE" && value2 != "NOTIFYCALL" && value2 != StringTable.GetString37())
+				string kind = packet.get_Value(StringTable.GetString54()).ToUpper();
+				if (kind != "CURRENTSTATE" && kind != "NOTIFYCALL" && kind != StringTable.GetString37())
 				{
-					if (value2 == "QUERYCALLS")
+					if (kind == "QUERYCALLS")
 					{
-						CallHub.RemoveCallByHostId(value, true);
+						CallHub.RemoveCallByHostId(hostId, true);
 					}
 				}
 				else
 				{
-					DbPacket dbPacket = d.SubPacket(StringTable.GetString11());
+					DbPacket state = packet.SubPacket(StringTable.GetString11());
 					// States and directions missing from the tables become Unknown. A call with an
 					// Unknown state is not passed to the hub.
-					CallState callState = DictionaryExtensions.GetValueOrDefault<string, CallState>(UcServerDevice.callStates, dbPacket.get_Value(StringTable.GetString58()), CallState.Unknown);
-					CallDirection callDirection = DictionaryExtensions.GetValueOrDefault<string, CallDirection>(UcServerDevice.callDirections, dbPacket.get_Value(StringTable.GetString71()), CallDirection.Unknown);
+					CallState callState = DictionaryExtensions.GetValueOrDefault<string, CallState>(UcServerDevice.callStates, state.get_Value(StringTable.GetString58()), CallState.Unknown);
+					CallDirection callDirection = DictionaryExtensions.GetValueOrDefault<string, CallDirection>(UcServerDevice.callDirections, state.get_Value(StringTable.GetString71()), CallDirection.Unknown);
 
-					if (callState != CallState.Unknown && dbPacket.get_Value("telephonycause") != StringTable.GetString0())
+					if (callState != CallState.Unknown && state.get_Value("telephonycause") != StringTable.GetString0())
 					{
-                        ContactInfo c = new ContactInfo(dbPacket.get_Value(StringTable.GetString73()), dbPacket.get_Value(StringTable.GetString74()), dbPacket.get_Value(StringTable.GetString75())); 
-						ContactInfo cd = new ContactInfo(dbPacket.get_Value(StringTable.GetString76()), dbPacket.get_Value(StringTable.GetString77()), dbPacket.get_Value(StringTable.GetString78()));
-                        CallUpdateInfo args = new CallUpdateInfo(value, callState) { Caller = Device.CreateContact(c), Called = Device.CreateContact(cd), Direction = callDirection };
+                        ContactInfo caller = new ContactInfo(state.get_Value(StringTable.GetString73()), state.get_Value(StringTable.GetString74()), state.get_Value(StringTable.GetString75())); 
+						ContactInfo called = new ContactInfo(state.get_Value(StringTable.GetString76()), state.get_Value(StringTable.GetString77()), state.get_Value(StringTable.GetString78()));
+                        CallUpdateInfo args = new CallUpdateInfo(hostId, callState) { Caller = Device.CreateContact(caller), Called = Device.CreateContact(called), Direction = callDirection };
 						this.CallHub.UpdateCall(args, UpdateCallAction.None);
 					}
 				}
@@ -561,7 +555,7 @@ namespace Device.UcServer
 		/// </summary>
 		private class UcCallHistoryFeature : CallHistoryFeature<UcServerDevice>
 		{
-			public UcCallHistoryFeature(UcServerDevice d) : base(d) { }
+			public UcCallHistoryFeature(UcServerDevice device) : base(device) { }
 
 			public override async Task<CallHistoryItem[]> FetchCallHistory()
 			{
@@ -571,35 +565,35 @@ namespace Device.UcServer
 					this.Device.ucClient.ThrowIfNull(StringTable.GetString234());
 					DbPacket packet = await this.Device.ucClient.FetchCallHistory(this.Device.dev.Id, 1);
 
-					var list1 = new List<CallHistoryItem>();
-					foreach (DbPacket i in packet.SubPacket(StringTable.GetString235()))
+					var items = new List<CallHistoryItem>();
+					foreach (DbPacket entry in packet.SubPacket(StringTable.GetString235()))
 					{
 						try
 						{
-							ContactInfo c1 = new ContactInfo(i.get_Value(StringTable.GetString236()), i.get_Value(StringTable.GetString237()), i.get_Value(StringTable.GetString238()));
-							ContactInfo c2 = new ContactInfo(i.get_Value(StringTable.GetString239()), i.get_Value(StringTable.GetString240()), i.get_Value(StringTable.GetString241()));
+							ContactInfo caller = new ContactInfo(entry.get_Value(StringTable.GetString236()), entry.get_Value(StringTable.GetString237()), entry.get_Value(StringTable.GetString238()));
+							ContactInfo called = new ContactInfo(entry.get_Value(StringTable.GetString239()), entry.get_Value(StringTable.GetString240()), entry.get_Value(StringTable.GetString241()));
 							// A missing or non-numeric duration counts as 0 seconds.
-							if (!int.TryParse(i.get_Value("duration"), out int duration))
+							if (!int.TryParse(entry.get_Value("duration"), out int duration))
 							{
 								duration = 0;
 							}
                             // The time must be exactly 14 digits, year first down to seconds. Any
                             // other form throws, and the entry is skipped.
-                            DateTime startTime = DateTime.ParseExact(i.get_Value("timeofcall"), "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-							list1.Add(new CallHistoryItem(i.get_Value(StringTable.GetString53())) {
-								CallerContact = Device.CreateContact(c1), 
-                                CalledContact = Device.CreateContact(c2), 
-                                Direction = DictionaryExtensions.GetValueOrDefault<string, CallDirection>(UcServerDevice.callDirections, i.get_Value(StringTable.GetString71()), CallDirection.Unknown), 
+                            DateTime startTime = DateTime.ParseExact(entry.get_Value("timeofcall"), "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+							items.Add(new CallHistoryItem(entry.get_Value(StringTable.GetString53())) {
+								CallerContact = Device.CreateContact(caller), 
+                                CalledContact = Device.CreateContact(called), 
+                                Direction = DictionaryExtensions.GetValueOrDefault<string, CallDirection>(UcServerDevice.callDirections, entry.get_Value(StringTable.GetString71()), CallDirection.Unknown), 
                                 Duration = TimeSpan.FromSeconds(duration), 
-                                IsAnswered = !UcServerDevice.IsTrue(i.get_Value("ismissed")), 
-                                IsExternal = (i.GetString("isexternal", "false") != "false"), 
+                                IsAnswered = !UcServerDevice.IsTrue(entry.get_Value("ismissed")), 
+                                IsExternal = (entry.GetString("isexternal", "false") != "false"), 
                                 StartTimeUtc = startTime.ToUniversalTime() });
 						} 
 						catch (Exception) 
 						{
 						}
 					}
-					return list1.ToArray();
+					return items.ToArray();
 				}
 			}
 		}
@@ -616,9 +610,9 @@ namespace Device.UcServer
 
 			private readonly ConcurrentDictionary<string, string> picIds = new ConcurrentDictionary<string, string>();
 
-			public UcPeerFeature(UcServerDevice d) : base(d)
+			public UcPeerFeature(UcServerDevice device) : base(device)
 			{
-				device = d;
+				this.device = device;
 			}
 
 			public override async Task<Peer> FetchPeerById(string id)
@@ -627,8 +621,8 @@ namespace Device.UcServer
 				using (await this.Device.deviceLock.ReaderLockAsync())
 				{
 					this.Device.ucClient.ThrowIfNull(StringTable.GetString234());
-					var dbPacket = await this.Device.ucClient.FetchPeer(id);
-					return new Peer(this, dbPacket.get_Value(StringTable.GetString53()), UcPeerFeature.Serialize(dbPacket), null, null, false, null);
+					var packet = await this.Device.ucClient.FetchPeer(id);
+					return new Peer(this, packet.get_Value(StringTable.GetString53()), UcPeerFeature.ToContact(packet), null, null, false, null);
 				}
 			}
 
@@ -670,38 +664,38 @@ namespace Device.UcServer
 				using (await this.Device.deviceLock.ReaderLockAsync())
 				{
 					this.Device.ucClient.ThrowIfNull(StringTable.GetString234());
-					var dbPacket2 = await this.Device.ucClient.FetchDevicePeers();
-					var dbPacket = await this.Device.ucClient.FetchUserPeers();
+					var devicePeers = await this.Device.ucClient.FetchDevicePeers();
+					var userPeers = await this.Device.ucClient.FetchUserPeers();
 					var list = new List<Peer>();
 					// User peers are added first and record their macaddress here. A device whose
 					// key is already in the set is skipped, so only one entry is listed for it.
-					var hashSet = new HashSet<string>();
-					foreach (DbPacket i in dbPacket.SubPacket(StringTable.GetString235()))
+					var keys = new HashSet<string>();
+					foreach (DbPacket user in userPeers.SubPacket(StringTable.GetString235()))
 					{
 						try
 						{
-							if (!IsTrue(i.get_Value("hidden")))
+							if (!IsTrue(user.get_Value("hidden")))
 							{
-								hashSet.Add(i.get_Value("macaddress"));
+								keys.Add(user.get_Value("macaddress"));
 								// The picture id is cached so FetchPeerProfile can load the photo
 								// without a further lookup.
-								this.picIds[i.get_Value(StringTable.GetString53())] = i.get_Value("pictureid");
-								list.Add(new Peer(this, i.get_Value(StringTable.GetString53()), UcPeerFeature.Serialize(i), null, i.get_Value("online"), false, null));
+								this.picIds[user.get_Value(StringTable.GetString53())] = user.get_Value("pictureid");
+								list.Add(new Peer(this, user.get_Value(StringTable.GetString53()), UcPeerFeature.ToContact(user), null, user.get_Value("online"), false, null));
 							}
 						}
 						catch (Exception)
 						{
 						}
 					}
-					foreach (DbPacket d in dbPacket2.SubPacket(StringTable.GetString235()))
+					foreach (DbPacket device in devicePeers.SubPacket(StringTable.GetString235()))
 					{
 						try
 						{
-							if (!IsTrue(d.get_Value("hidden")))
+							if (!IsTrue(device.get_Value("hidden")))
 							{
-								if (hashSet.Add(d.get_Value(StringTable.GetString2())))
+								if (keys.Add(device.get_Value(StringTable.GetString2())))
 								{
-									list.Add(new Peer(this, d.get_Value(StringTable.GetString53()), UcPeerFeature.Serialize(d), null, null, false, null));
+									list.Add(new Peer(this, device.get_Value(StringTable.GetString53()), UcPeerFeature.ToContact(device), null, null, false, null));
 								}
 							}
 						}
@@ -713,19 +707,19 @@ namespace Device.UcServer
 				}
 			}
 
-			private static Contact Serialize(DbPacket d)
+			private static Contact ToContact(DbPacket packet)
 			{
 				// A dn starting with "I" marks a device contact. Its name comes from macaddress
 				// instead of the usual name field.
-				bool flag = d.get_Value("dn").Left(1) == "I";
-				return Contact.Create(new ContactInfo(flag ? d.get_Value("macaddress") : d.get_Value(StringTable.GetString2()), d.get_Value("ownernumber"), d.get_Value(StringTable.GetString53()))
+				bool isDevice = packet.get_Value("dn").Left(1) == "I";
+				return Contact.Create(new ContactInfo(isDevice ? packet.get_Value("macaddress") : packet.get_Value(StringTable.GetString2()), packet.get_Value("ownernumber"), packet.get_Value(StringTable.GetString53()))
 				{
 					InternalInfo = new ContactInfo.InternalContactInfo
 					{
-						Type = (flag ? InternalContactType.Device : InternalContactType.Regular),
-						Email = d.get_Value("email"),
-						Department = d.get_Value("department"),
-						Ddi = d.get_Value("ddi")
+						Type = (isDevice ? InternalContactType.Device : InternalContactType.Regular),
+						Email = packet.get_Value("email"),
+						Department = packet.get_Value("department"),
+						Ddi = packet.get_Value("ddi")
 					}
 				});
 			}
@@ -741,9 +735,9 @@ namespace Device.UcServer
 					{
 						return MonitorResult.Detached;
 					}
-					var dbPacket = await this.Device.ucClient.MonitorPeer(peer.Id, ObjectExtensions.Cast<InternalContact>(peer.Contact).Type == InternalContactType.Device);
+					var reply = await this.Device.ucClient.MonitorPeer(peer.Id, ObjectExtensions.Cast<InternalContact>(peer.Contact).Type == InternalContactType.Device);
 					// Only a reply whose "R" value is "n" counts as a valid monitor.
-					return (dbPacket.get_Value("R") == "n") ? MonitorResult.Valid : MonitorResult.Invalid;
+					return (reply.get_Value("R") == "n") ? MonitorResult.Valid : MonitorResult.Invalid;
 				}
 			}
 
@@ -757,15 +751,15 @@ namespace Device.UcServer
 				}
 			}
 
-			internal void ApplyPeerUpdate(DbPacket d)
+			internal void ApplyPeerUpdate(DbPacket packet)
 			{
-				string id = d.get_Value(StringTable.GetString53());
-                string upper = d.get_Value(StringTable.GetString54()).ToUpper();
-                if (upper != "CURRENTSTATE" && upper != "NOTIFYCALL" && upper != StringTable.GetString37())
+				string id = packet.get_Value(StringTable.GetString53());
+                string kind = packet.get_Value(StringTable.GetString54()).ToUpper();
+                if (kind != "CURRENTSTATE" && kind != "NOTIFYCALL" && kind != StringTable.GetString37())
                 {
                     return;
                 }
-                var newStateDbPacket = d.SubPacket(StringTable.GetString11());
+                var newStateDbPacket = packet.SubPacket(StringTable.GetString11());
                 // An unmatched hook state becomes default(HookState). Unmatched directions become
                 // Unknown.
                 HookState hookState = DictionaryExtensions.GetValueOrDefault<string, HookState>(UcServerDevice.hookStates, newStateDbPacket.get_Value(StringTable.GetString58()), default(HookState));
@@ -773,19 +767,19 @@ namespace Device.UcServer
                 {
                     { StringTable.GetString59(), DictionaryExtensions.GetValueOrDefault<string, CallDirection>(UcServerDevice.callDirections, newStateDbPacket.get_Value(StringTable.GetString59()), CallDirection.Unknown) },
                     { StringTable.GetString60(), hookState },
-                    { StringTable.GetString61(), d.get_Value(StringTable.GetString62()) == StringTable.GetString63() }
+                    { StringTable.GetString61(), packet.get_Value(StringTable.GetString62()) == StringTable.GetString63() }
                 };
                 // A contact is added only when that field is not empty. Otherwise the key stays
                 // absent, and UpdateFrom leaves that value as it was.
-                if (d.get_Value(StringTable.GetString64()).Length > 0)
+                if (packet.get_Value(StringTable.GetString64()).Length > 0)
                 {
-                    ContactInfo contactInfo = new ContactInfo("", d.get_Value(StringTable.GetString64()), null);
+                    ContactInfo contactInfo = new ContactInfo("", packet.get_Value(StringTable.GetString64()), null);
                     updateDict[StringTable.GetString65()] = this.Device.CreateContact(contactInfo);
                 }
                 MonitoredPeer monitoredPeer = this.GetMonitoredPeerById(id);
                 // The picture id is cached before the monitored check, so peers that are not
                 // monitored still get their current photo.
-                this.picIds[d.Id] = d.get_Value(StringTable.GetString66());
+                this.picIds[packet.Id] = packet.get_Value(StringTable.GetString66());
                 if (monitoredPeer == null)
                 {
                     return;
