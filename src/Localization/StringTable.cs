@@ -1,5 +1,5 @@
 // Stand-in for the program's own string table: each entry returns the placeholder "S" + N, not the
-// hidden text. Entries 12, 40 and 214 carry the form that a format needs (see PLAN.md).
+// hidden text. Entries 12, 40 and 214 carry the form that a format needs.
 namespace Localization
 {
 	public static class StringTable

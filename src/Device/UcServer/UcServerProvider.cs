@@ -54,7 +54,7 @@ namespace Device.UcServer
 		/// Loads user details, policy and licence level once per instance and caches them. Later
 		/// calls reuse the cache even if different credentials are passed.
 		/// </summary>
-		private async Task PrepareAsync(LoginCredentials d)
+		private async Task PrepareAsync(LoginCredentials credentials)
 		{
 			// Serialises callers so concurrent Get* calls trigger at most one server round trip;
 			// the second caller sees _myinfo already set.
@@ -62,11 +62,11 @@ namespace Device.UcServer
 
 			if (_myinfo == null)
 			{
-				d.Server.ExtractHostPort(out var host, out var port);
+				credentials.Server.ExtractHostPort(out var host, out var port);
 				// A negative port means the server string carried none, so the default port is
 				// used.
 				if (port < 0)
-					port = 21050;
+					port = UcClient.DefaultPort;
 
 				using (var client = new UcClient())
 				{
@@ -75,7 +75,7 @@ namespace Device.UcServer
 						client.Host = host;
 						client.Port = port;
 						await client.Connect();
-						await client.Login(Localization.StringTable.GetString85(), d.Username, d.Password);
+						await client.Login(Localization.StringTable.GetString85(), credentials.Username, credentials.Password);
 						_myinfo = await client.GetMyUser();
 						_mypolicy = await client.GetPolicy(_myinfo[Localization.StringTable.GetString86()]);
 
@@ -113,18 +113,18 @@ namespace Device.UcServer
 							_myinfo[Localization.StringTable.GetString91()] = $"{Localization.StringTable.GetString94()}{name}";
 						}
 					}
-					catch (Exception ex1)
+					catch (Exception ex)
 					{
 						// The first exception on any step lands here; _myinfo is cleared, so a
 						// partial load is made again on the next call.
 						_myinfo = null;
-						Logger.Exception(ex1, Localization.StringTable.GetString95(), Localization.StringTable.GetString96(), 100);
+						Logger.Exception(ex, Localization.StringTable.GetString95(), Localization.StringTable.GetString96(), 100);
 
 						// A matching inner message anywhere in the chain is reported as an
 						// authentication failure; anything else is rethrown unchanged.
-						var m = ex1.EnumerateInnerExceptions().FirstOrDefault(x => x.Message.Equals(Localization.StringTable.GetString84(), StringComparison.OrdinalIgnoreCase));
-						if (m != null)
-							throw new AuthoritiveFailureException(AuthoritiveFailureException.FailureType.CantConnectAuth, m);
+						var failure = ex.EnumerateInnerExceptions().FirstOrDefault(x => x.Message.Equals(Localization.StringTable.GetString84(), StringComparison.OrdinalIgnoreCase));
+						if (failure != null)
+							throw new AuthoritiveFailureException(AuthoritiveFailureException.FailureType.CantConnectAuth, failure);
 
 						throw;
 					}
@@ -235,7 +235,7 @@ namespace Device.UcServer
 		/// <summary>
 		/// Exposes a live view of the stored items; GetOrAddItem adds to the same set.
 		/// </summary>
-		public IEnumerable<KeyValueItem> Items => ((ConcurrentDictionary<string, KeyValueItem>)_items).Values;
+		public IEnumerable<KeyValueItem> Items => _items.Values;
 
 		public Task SaveConfig()
 		{

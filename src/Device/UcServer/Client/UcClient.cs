@@ -431,26 +431,17 @@ namespace Device.UcServer.Client
         /// <returns></returns>
         public async Task<DbPacket> FetchUserPeers()
         {
-            DbPacket request = null;
-
-            try
-            {
-                request = CreateRequest();
-                request.set_Value(StringTable.GetString116(), StringTable.GetString179());
-                request.set_Value(StringTable.GetString118(), StringTable.GetString136());
-                request.set_Value(StringTable.GetString180(), StringTable.GetString39());
-                request.set_Value(StringTable.GetString171(), StringTable.GetString39());
-                request.SubPacket(StringTable.GetString171()).CreatePackets(StringTable.GetString181());
-                request.SubPacket(StringTable.GetString182()).SetAttribute(StringTable.GetString174(), StringTable.GetString175());
-                request.SubPacket(StringTable.GetString183()).SetAttribute(StringTable.GetString174(), StringTable.GetString175());
-                request.SubPacket(StringTable.GetString184()).SetAttribute(StringTable.GetString174(), StringTable.GetString175());
-                request.set_Value(StringTable.GetString176(), StringTable.GetString0());
-                return await ExecuteRequest(request, CancellationToken.None);
-            }
-            catch (System.Exception)
-            {
-                throw;
-            }
+            var request = CreateRequest();
+            request.set_Value(StringTable.GetString116(), StringTable.GetString179());
+            request.set_Value(StringTable.GetString118(), StringTable.GetString136());
+            request.set_Value(StringTable.GetString180(), StringTable.GetString39());
+            request.set_Value(StringTable.GetString171(), StringTable.GetString39());
+            request.SubPacket(StringTable.GetString171()).CreatePackets(StringTable.GetString181());
+            request.SubPacket(StringTable.GetString182()).SetAttribute(StringTable.GetString174(), StringTable.GetString175());
+            request.SubPacket(StringTable.GetString183()).SetAttribute(StringTable.GetString174(), StringTable.GetString175());
+            request.SubPacket(StringTable.GetString184()).SetAttribute(StringTable.GetString174(), StringTable.GetString175());
+            request.set_Value(StringTable.GetString176(), StringTable.GetString0());
+            return await ExecuteRequest(request, CancellationToken.None);
         }
 
         /// <summary>
@@ -680,10 +671,10 @@ namespace Device.UcServer.Client
             }
             else
             {
-                MD5CryptoServiceProvider MD5 = new MD5CryptoServiceProvider();
+                MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
                 byte[] bytearrayinput = Encoding.Unicode.GetBytes(s);
                 Array.Resize(ref bytearrayinput, bytearrayinput.Length + 1);
-                byte[] hashedbytearray = MD5.ComputeHash(bytearrayinput);
+                byte[] hashedbytearray = md5.ComputeHash(bytearrayinput);
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i <= hashedbytearray.Length - 1; i++)
                 {
@@ -740,10 +731,10 @@ namespace Device.UcServer.Client
 
             if (_transaction.TryRemove(reference, out var tcs))
             {
-                var Do = packet.get_Value(StringTable.GetString44());
+                var status = packet.get_Value(StringTable.GetString44());
 
-                if (Do.Equals(StringTable.GetString45(), StringComparison.OrdinalIgnoreCase) |
-                    Do.Equals(StringTable.GetString46(), StringComparison.OrdinalIgnoreCase))
+                if (status.Equals(StringTable.GetString45(), StringComparison.OrdinalIgnoreCase) |
+                    status.Equals(StringTable.GetString46(), StringComparison.OrdinalIgnoreCase))
                 {
                     // its a success
                     tcs.SetResult(packet);
