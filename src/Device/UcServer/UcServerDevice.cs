@@ -687,15 +687,15 @@ namespace Device.UcServer
 						{
 						}
 					}
-					foreach (DbPacket device in devicePeers.SubPacket(StringTable.GetString235()))
+					foreach (DbPacket devicePeer in devicePeers.SubPacket(StringTable.GetString235()))
 					{
 						try
 						{
-							if (!IsTrue(device.get_Value("hidden")))
+							if (!IsTrue(devicePeer.get_Value("hidden")))
 							{
-								if (keys.Add(device.get_Value(StringTable.GetString2())))
+								if (keys.Add(devicePeer.get_Value(StringTable.GetString2())))
 								{
-									list.Add(new Peer(this, device.get_Value(StringTable.GetString53()), UcPeerFeature.ToContact(device), null, null, false, null));
+									list.Add(new Peer(this, devicePeer.get_Value(StringTable.GetString53()), UcPeerFeature.ToContact(devicePeer), null, null, false, null));
 								}
 							}
 						}
